@@ -64,9 +64,8 @@ public class TackleTests
         ped.IsPersistent = wasPersistent;
         Tackle(player, 300);
         Assert.Same(tackler, ped.AttachedTo);
-        Assert.Equal(-0.2f, ped.AttachOffset.X, 3);
-        Assert.Equal(0f, ped.AttachOffset.Y, 3);
-        Assert.Equal(270f, ped.AttachRotation.Z);
+        Assert.Equal(new Vector3(0, 0.2f, 0), ped.AttachOffset);
+        Assert.Equal(180f, ped.AttachRotation.Z);
         Assert.Equal(270f, ped.Heading);
         Assert.Equal(Dict + "mic_2_ig_11_intro_p_one", ped.Animation);
         Assert.Equal(Dict + "mic_2_ig_11_intro_goon", tackler.Animation);
@@ -87,10 +86,10 @@ public class TackleTests
     [Fact]
     public void TackleOfAPlayerIsRelayedToTheVictimsClientWhichKnocksTheWindOut()
     {
-        Player tackler = Join(0, 0, 0, 5), victim = Join(0, 1), bystander = Join(10, 10);
+        Player tackler = Join(0, 0, 90, 5), victim = Join(-1, 0), bystander = Join(10, 10);
         Tackle(tackler, 300);
         Assert.Same(tackler.Character, victim.Character.AttachedTo);
-        Assert.Contains($"client {victim.Handle}] ped {victim.Character.Handle} attached to ped {tackler.Character.Handle}", output.ToString());
+        Assert.Contains($"client {victim.Handle}] ped {victim.Character.Handle} attached to ped {tackler.Character.Handle} at (0, 0.2, 0), rotation (0, 0, 180)", output.ToString());
 
         Host.Advance(3400);
         Assert.Equal(0.1f, victim.Stamina);

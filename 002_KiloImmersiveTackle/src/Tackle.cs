@@ -87,7 +87,7 @@ namespace KiloImmersiveTackle
             if (targetPed == null) return;
             // The ped is kept persistent while the tackle runs so the game does not despawn it
             // partway through. The earlier state is restored afterwards.
-            if (targetPed.IsPersistent) waspersistent = true;
+            waspersistent = targetPed.IsPersistent;
             targetPed.IsPersistent = true;
 
             await RequestAnimDict(tackleLib);
@@ -127,15 +127,16 @@ namespace KiloImmersiveTackle
         private async Task TacklePed(Ped ped)
         {
             // Check if tackle on player is enabled
-            if (!(bool)config["EnableOnPlayers"] && ped.IsPlayer) return;
+            if (!(bool)(config?["EnableOnPlayers"] ?? true) && ped.IsPlayer) { ped.IsPersistent = waspersistent; return; }
 
             // Check if tackle on ai is enabled
-            if (!(bool)config["EnableOnAI"] && !(ped.IsPlayer)) return;
+            if (!(bool)(config?["EnableOnAI"] ?? true) && !(ped.IsPlayer)) { ped.IsPersistent = waspersistent; return; }
 
             ped.IsInvincible = true;
-            Vector3 vec = GetEntityForwardVector(Game.PlayerPed.Handle);
-            // One fifth of the forward unit vector. A forward vector of (0, 1, 0) gives (0, 0.2,
-            // 0), so the victim attaches just in front of the tackler.
+            // The attach offset is relative to the tackler, whose own forward is always (0, 1, 0).
+            Vector3 vec = new Vector3(0f, 1f, 0f);
+            // One fifth of the forward unit vector gives (0, 0.2, 0), so the victim attaches just
+            // in front of the tackler.
             Vector3 off = vec / 5;
             float newz;
             // Gives a heading 180 degrees away from the tackler's, so the victim faces the
@@ -145,19 +146,19 @@ namespace KiloImmersiveTackle
             else newz = Game.PlayerPed.Rotation.Z + 180;
 
             // Not awaited on purpose: the loop runs alongside the tackle, turning collision off
-            // both ways every frame until line 174 removes the ped from the list.
+            // both ways every frame until the end of the tackle removes the ped from the list.
             RemoveCollisionForPed(ped);
 
             Game.PlayerPed.Task.ClearAll();
             ped.Heading = newz;
 
             KeepTask(ped);
-            if (ped.IsPlayer && (bool)config["KnockWindOutOfPlayerWhenKnocked"])
+            if (ped.IsPlayer && (bool)(config?["KnockWindOutOfPlayerWhenKnocked"] ?? true))
             {
                 // Only another player's client can move that player's ped, so the server relays
-                // the same offsets and heading to it, where SyncedAnim runs.
+                // the same offsets and rotation to it, where SyncedAnim runs.
                 TriggerServerEvent("KiloTackle::SyncAnimation", ped.NetworkId, off.X, off.Y, off.Z, // Entity NetworkId and Offsets
-                                    Game.PlayerPed.Rotation.X, Game.PlayerPed.Rotation.Y, newz, // Rotations For Entities
+                                    Game.PlayerPed.Rotation.X, Game.PlayerPed.Rotation.Y, newz - Game.PlayerPed.Rotation.Z, // Rotations relative to the tackler
                                     Game.PlayerPed.NetworkId); // Other Entity Networkid
             }
 
@@ -175,12 +176,12 @@ namespace KiloImmersiveTackle
             // Attach the ped's
             await Delay(100);
             AttachEntityToEntity(ped.Handle, Game.PlayerPed.Handle, -1, off.X, off.Y, off.Z,
-                Game.PlayerPed.Rotation.X, Game.PlayerPed.Rotation.Y, newz, false, false, false, true,
+                Game.PlayerPed.Rotation.X, Game.PlayerPed.Rotation.Y, newz - Game.PlayerPed.Rotation.Z, false, false, false, true,
                 1, false);
             
             // Effects of tackle
             await Delay(3400);
-            if (ped.IsPlayer && (bool)config["KnockWindOutOfPlayerWhenKnocked"])
+            if (ped.IsPlayer && (bool)(config?["KnockWindOutOfPlayerWhenKnocked"] ?? true))
             {
                 int index = NetworkGetPlayerIndexFromPed(ped.Handle);
                 SetPlayerStamina(index, 0.1f);

@@ -268,13 +268,6 @@ namespace CitizenFX.Core.Native
 
         public static float GetEntitySpeed(int entity) => Ped(entity).Speed;
 
-        // Heading in degrees, 0 facing +Y, turning counter-clockwise.
-        public static Vector3 GetEntityForwardVector(int entity)
-        {
-            double heading = Ped(entity).Heading * Math.PI / 180;
-            return new Vector3((float)-Math.Sin(heading), (float)Math.Cos(heading), 0);
-        }
-
         public static void RequestAnimDict(string animDict) => loaded.Add(animDict);
         public static bool HasAnimDictLoaded(string animDict) => loaded.Contains(animDict);
         public static void RequestAnimSet(string animSet) => loaded.Add(animSet);
