@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using static CitizenFX.Core.Native.API;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace KiloImmersiveTackle
@@ -130,7 +129,7 @@ namespace KiloImmersiveTackle
             if (!(bool)(config?["EnableOnPlayers"] ?? true) && ped.IsPlayer) { ped.IsPersistent = waspersistent; return; }
 
             // Check if tackle on ai is enabled
-            if (!(bool)(config?["EnableOnAI"] ?? true) && !(ped.IsPlayer)) { ped.IsPersistent = waspersistent; return; }
+            if (!(bool)(config?["EnableOnAI"] ?? true) && !ped.IsPlayer) { ped.IsPersistent = waspersistent; return; }
 
             ped.IsInvincible = true;
             // The attach offset is relative to the tackler, whose own forward is always (0, 1, 0).
@@ -245,9 +244,8 @@ namespace KiloImmersiveTackle
         }
         private Ped GetClosestPed(Ped ped)
         {
-            Ped[] peds = World.GetAllPeds();
             Ped closest = null;
-            foreach (Ped candidate in peds)
+            foreach (Ped candidate in World.GetAllPeds())
             {
                 if (candidate == null)
                 {

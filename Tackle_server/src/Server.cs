@@ -8,15 +8,15 @@ namespace Tackle_server
     {
         public Server()
         {
-            EventHandlers[$"KiloTackle::SyncAnimation"] += SyncAnimation;
+            EventHandlers["KiloTackle::SyncAnimation"] += SyncAnimation;
         }
 
         private async Task SyncAnimation(int netId, float x, float y, float z, float rotX, float rotY, float rotZ, int copNetId)
         {
             foreach (Player player in Players)
             {
-                TriggerClientEvent(player, $"KiloTackle::TriggerAnimation", netId, x, y, z, rotX, rotY, rotZ, copNetId);
-            };
+                TriggerClientEvent(player, "KiloTackle::TriggerAnimation", netId, x, y, z, rotX, rotY, rotZ, copNetId);
+            }
         }
     }
 }
