@@ -201,7 +201,7 @@ namespace KiloImmersiveTackle
             // Reset so the next tackle starts from a clean state.
             waspersistent = false;
         }
-        private async Task SyncedAnim(int netId, float x, float y, float z, float rotX, float rotY, float newz, int otherNetId)
+        private async Task SyncedAnim(int netId, float x, float y, float z, float rotX, float rotY, float rotZ, int otherNetId)
         {
             // Every client gets this event, so only the client whose ped is the target acts on it.
             if (Game.PlayerPed.NetworkId == netId)
@@ -215,7 +215,7 @@ namespace KiloImmersiveTackle
                 // Attach the ped's
                 await Delay(100);
                 AttachEntityToEntity(Game.PlayerPed.Handle, other.Handle, -1, x, y, z,
-                    Game.PlayerPed.Rotation.X, Game.PlayerPed.Rotation.Y, newz, false, false, false, true,
+                    Game.PlayerPed.Rotation.X, Game.PlayerPed.Rotation.Y, rotZ, false, false, false, true,
                     1, false);
 
                 // Effects of tackle
